@@ -307,7 +307,7 @@ namespace InternetBlockerTool
             {
                 using (WebClient client = new WebClient())
                 {
-                    string json = client.DownloadString("https://ib.contoso-tools.example/api/latest_version");
+                    string json = client.DownloadString(Properties.Settings.Default.ServerUrl + "/api/latest_version");
                     var data = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
                     string latest = data["latestVersion"];
                     Log("Current version: " + currentVersion + ", Latest version: " + latest);
@@ -319,7 +319,7 @@ namespace InternetBlockerTool
                             "Update Available", MessageBoxButtons.OKCancel);
                         if (res == DialogResult.OK)
                         {
-                            string updateUrl = "https://ib.contoso-tools.example/downloads/update_installer";
+                            string updateUrl = Properties.Settings.Default.ServerUrl + "/downloads/update_installer";
                             string savePath = Path.Combine(appDataFolder, "update_installer.exe");
                             Log("Downloading update from: " + updateUrl);
 
@@ -414,7 +414,7 @@ namespace InternetBlockerTool
                         ["name"] = userInfo.Name,
                         ["phone"] = userInfo.Phone
                     };
-                    var response = client.UploadValues("https://ib.contoso-tools.example/api/register_hwid", "POST", data);
+                    var response = client.UploadValues(Properties.Settings.Default.ServerUrl + "/api/register_hwid", "POST", data);
                     var responseString = System.Text.Encoding.UTF8.GetString(response);
                     Log("HWID API Response: " + responseString);
 
@@ -439,7 +439,7 @@ namespace InternetBlockerTool
             {
                 using (WebClient client = new WebClient())
                 {
-                    string response = client.DownloadString("https://ib.contoso-tools.example/api/check_license?hwid=" + hwid);
+                    string response = client.DownloadString(Properties.Settings.Default.ServerUrl + "/api/check_license?hwid=" + hwid);
                     var data = Newtonsoft.Json.JsonConvert.DeserializeObject<LicenseResponse>(response);
                     if (data.status == "active")
                     {
