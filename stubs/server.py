@@ -32,9 +32,7 @@ class Handler(BaseHTTPRequestHandler):
         else:
             self.answer(b"not found", 404, "text/plain")
 
-    def do_POST(self):
-        if urlparse(self.path).path != "/api/register_hwid":
-            return self.answer(b"not found", 404, "text/plain")
+    def do_POST(self):  # /api/register_hwid
         form = parse_qs(self.rfile.read(int(self.headers.get("Content-Length", 0))).decode())
         fields = {k: form.get(k, [""])[0] for k in ("hwid", "name", "phone")}
         print("registered:", json.dumps(fields), flush=True)
