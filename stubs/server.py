@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the maker's server, on 127.0.0.1: only the four calls Form1 makes.
 The licence check always refuses; nothing makes it answer "active"."""
-import argparse, json, os, sys
+import argparse, json, os
 from http.server import BaseHTTPRequestHandler, HTTPServer
 from urllib.parse import parse_qs, urlparse
 

@@ -38,6 +38,7 @@ namespace InternetBlockerTool.Tests
     public class Form1Tests : IClassFixture<Server>, IDisposable
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        private const string UserJson = "{\"Name\":\"Jane Doe\",\"Phone\":\"555-0199\"}";
         private readonly string home = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly string data;
         private readonly string rules;
@@ -156,7 +157,7 @@ namespace InternetBlockerTool.Tests
             Assert.Equal("1.0.0", File.ReadAllText(Data("version.txt")));
             Assert.Equal("UNKNOWN_HWID", File.ReadAllText(Data("hwid.txt")));
             Assert.Contains("Application started.", File.ReadAllText(Data("debug.log")));
-            Assert.Equal("{\"Name\":\"Jane Doe\",\"Phone\":\"555-0199\"}", File.ReadAllText(Data("user.json")));
+            Assert.Equal(UserJson, File.ReadAllText(Data("user.json")));
             Assert.Equal("{\"status\": \"registered\", \"hwid\": \"UNKNOWN_HWID\", \"name\": \"Jane Doe\", \"phone\": \"555-0199\"}", File.ReadAllText(Data("hwid_server_response.json")));
             Assert.True(File.Exists(Data("hwid_sent.txt")));
         }
@@ -164,7 +165,7 @@ namespace InternetBlockerTool.Tests
         [Fact]
         public void LaterStartAsksNothingRegistersNothingAndOffersNewerVersion()
         {
-            File.WriteAllText(Data("user.json"), "{\"Name\":\"Jane Doe\",\"Phone\":\"555-0199\"}");
+            File.WriteAllText(Data("user.json"), UserJson);
             File.WriteAllText(Data("hwid_sent.txt"), "sent");
             File.WriteAllText(Data("version.txt"), "0.9.0");
             var said = Answer(() => Raise(new Form1(), "Load"));
@@ -176,7 +177,7 @@ namespace InternetBlockerTool.Tests
         public void StartWithServerDownShowsBothErrorsAndEndsBeforeLicence()
         {
             Properties.Settings.Default["ServerUrl"] = "http://127.0.0.1:1";
-            File.WriteAllText(Data("user.json"), "{\"Name\":\"Jane Doe\",\"Phone\":\"555-0199\"}");
+            File.WriteAllText(Data("user.json"), UserJson);
             var said = Answer(() => Raise(new Form1(), "Load"));
             Assert.Equal(2, said.Count);
             Assert.StartsWith("Error sending HWID: ", said[0]);
@@ -209,7 +210,7 @@ namespace InternetBlockerTool.Tests
         {
             var form = Opened();
             Assert.Equal(new[] { "Select a program to unblock." }, Answer(() => Click(form, "Unblock Internet")));
-            string exe = Select(form, "app.exe");
+            Select(form, "app.exe");
             Answer(() => Click(form, "Block Internet"));
             WaitFor(() => Rules() != "");
             var list = form.Controls.OfType<ListBox>().Single();
