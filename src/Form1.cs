@@ -156,7 +156,10 @@ namespace InternetBlockerTool
 
             try
             {
-                Process.Start(psi);
+                var process = Process.Start(psi);
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new Exception("netsh exited with code " + process.ExitCode);
 
                 // Add to list
                 if (!blockedPrograms.Contains(selectedExePath))
@@ -347,6 +350,8 @@ namespace InternetBlockerTool
                                     try
                                     {
                                         progressForm.Close();
+                                        if (e.Cancelled || e.Error != null)
+                                            throw e.Error ?? new OperationCanceledException();
                                         File.WriteAllText(versionFilePath, latest);
                                         Process.Start(savePath);
                                         Process.GetCurrentProcess().Kill();
@@ -354,6 +359,7 @@ namespace InternetBlockerTool
                                     catch (Exception ex)
                                     {
                                         MessageBox.Show("Update failed: " + ex.Message);
+                                        Application.Exit();
                                     }
                                 };
                                 downloader.DownloadFileAsync(new Uri(updateUrl), savePath);

@@ -171,6 +171,11 @@ namespace InternetBlockerTool.Tests
             var said = Answer(() => Raise(new Form1(), "Load"));
             Assert.Equal(new[] { "New version available.\nCurrent: 0.9.0\nLatest: 1.0.0\nDownload now?", "License expired or invalid. Contact 555-0100." }, said);
             Assert.False(File.Exists(Data("hwid_server_response.json")));
+            Application.DoEvents();
+            // the update accepted, its download fails: the stand-in serves no installer
+            said = Answer(() => { Raise(new Form1(), "Load"); WaitFor(() => { Application.DoEvents(); return !Application.OpenForms.Cast<Form>().Any(f => f.Text == "Downloading Update..."); }); }, "");
+            Assert.StartsWith("Update failed: The remote server returned an error", said.Last());
+            Assert.Equal("0.9.0", File.ReadAllText(Data("version.txt")));
         }
 
         [Fact]
