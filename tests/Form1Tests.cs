@@ -173,7 +173,7 @@ namespace InternetBlockerTool.Tests
             Assert.False(File.Exists(Data("hwid_server_response.json")));
             Application.DoEvents();
             // the update accepted, its download fails: the stand-in serves no installer
-            said = Answer(() => { Raise(new Form1(), "Load"); WaitFor(() => { Application.DoEvents(); return !Application.OpenForms.Cast<Form>().Any(f => f.Text == "Downloading Update..."); }); }, "");
+            said = Answer(() => { var form = new Form1(); Raise(form, "Load"); WaitFor(() => { Application.DoEvents(); return form.IsDisposed; }); }, "");
             Assert.StartsWith("Update failed: The remote server returned an error", said.Last());
             Assert.Equal("0.9.0", File.ReadAllText(Data("version.txt")));
         }
