@@ -33,10 +33,10 @@ namespace InternetBlockerTool
 
         public Form1()
         {
-            InitializeComponent1();
+            InitializeControls();
         }
 
-        private void InitializeComponent1()
+        private void InitializeControls()
         {
             this.Text = "Internet Blocker by Contoso Tools";
             this.Width = 620;
